@@ -1,0 +1,6 @@
+namespace SQL2017Installer
+{
+    class SQLParams
+    {
+    }
+}
