@@ -5,26 +5,25 @@
 #include <stdint.h>
 #include <unistd.h>
 
-static uint32_t console_mode[3] = { 0x0040, 0, 0 }; /* input starts with quick edit on */
+static uint32_t console_mode = 0x0040; /* quick edit on */
 
 intptr_t GetStdHandle(int32_t std_handle)
 {
-    /* STD_INPUT_HANDLE -10, STD_OUTPUT_HANDLE -11, STD_ERROR_HANDLE -12 */
-    return (std_handle <= -10 && std_handle >= -12) ? -10 - std_handle : -1;
+    return -10 - std_handle; /* STD_INPUT_HANDLE -10, OUTPUT -11, ERROR -12: fds 0, 1, 2 */
 }
 
 int32_t GetConsoleMode(intptr_t handle, uint32_t *mode)
 {
-    if (handle < 0 || handle > 2 || !isatty((int)handle))
+    if (!isatty((int)handle))
         return 0;
-    *mode = console_mode[handle];
+    *mode = console_mode;
     return 1;
 }
 
 int32_t SetConsoleMode(intptr_t handle, uint32_t mode)
 {
-    if (handle < 0 || handle > 2 || !isatty((int)handle))
+    if (!isatty((int)handle))
         return 0;
-    console_mode[handle] = mode;
+    console_mode = mode;
     return 1;
 }
