@@ -329,7 +329,7 @@ namespace SQL2017Installer
                     Console.WriteLine("Please wait for the database creation.");
                     Program.LogException(ex);
                 }
-                if (!CreateDatabases(sqlConnection))
+                if (sqlConnection.State != System.Data.ConnectionState.Open || !CreateDatabases(sqlConnection))
                 {
                     returnValue = false;
                 }
@@ -683,6 +683,10 @@ namespace SQL2017Installer
             scriptProcess.BeginErrorReadLine();
             scriptProcess.BeginOutputReadLine();
             scriptProcess.WaitForExit();
+            if (scriptProcess.ExitCode != 0)
+            {
+                throw new Exception("SQLCMD exited with code " + scriptProcess.ExitCode);
+            }
         }
 
         private string ConstructSQLArguments(string script, SQLParams parameters = null)
