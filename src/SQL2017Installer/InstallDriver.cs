@@ -296,29 +296,29 @@ namespace SQL2017Installer
             GetConnectionStringBuilder();
             var user = Environment.UserDomainName + "\\" + Environment.UserName;
             var usernameSearcher = new ManagementObjectSearcher("SELECT UserName FROM Win32_ComputerSystem");
-            string sUserName = (string)usernameSearcher.Get().Cast<ManagementBaseObject>().First()["UserName"];
+            string loggedInUser = (string)usernameSearcher.Get().Cast<ManagementBaseObject>().First()["UserName"];
             using (var sqlConnection = new SqlConnection(ConnectionStringBuilder.ConnectionString))
             {
                 try
                 {
                     sqlConnection.Open();
                     CreateUser(user, sqlConnection);
-                    if (user != sUserName)
+                    if (user != loggedInUser)
                     {
                         var command = new SqlCommand("SELECT CASE WHEN EXISTS(SELECT 1 FROM master.dbo.syslogins WHERE name = @Name AND sysadmin = 1) THEN 1 ELSE 0 END", sqlConnection);
                         command.Parameters.Add(new SqlParameter()
                         {
                             SqlDbType = System.Data.SqlDbType.VarChar,
                             ParameterName = "@Name",
-                            Value = sUserName
+                            Value = loggedInUser
                         });
                         var result = command.ExecuteScalar()?.ToString();
                         if (result != "1")
                         {
-                            var prompt = "Would you like to add \"" + sUserName + "\" to the Mibemex SQL Instance as a user with the SQL sysadmin role?";
+                            var prompt = "Would you like to add \"" + loggedInUser + "\" to the Mibemex SQL Instance as a user with the SQL sysadmin role?";
                             if (PromptYesNoDialog(prompt, "Add User Permissions?"))
                             {
-                                CreateUser(sUserName, sqlConnection);
+                                CreateUser(loggedInUser, sqlConnection);
                             }
                         }
                     }
@@ -340,7 +340,7 @@ namespace SQL2017Installer
         private bool SetIPAllPort()
         {
             bool returnValue = true;
-            string Version = $"MSSQL{SQL_SHORT_VERSION}.{Instance_Name}";
+            string instance = $"MSSQL{SQL_SHORT_VERSION}.{Instance_Name}";
             string service = $"MSSQL${Instance_Name}";
             ServiceController sqlService = null;
             try
@@ -367,7 +367,7 @@ namespace SQL2017Installer
                 {
 
                     RegistryKey regKey = RegistryKey.OpenBaseKey(RegistryHive.LocalMachine, RegistryView.Registry64);
-                    regKey = regKey.OpenSubKey($"Software\\Microsoft\\Microsoft SQL Server\\{Version}\\MSSQLServer\\SuperSocketNetLib\\Tcp");
+                    regKey = regKey.OpenSubKey($"Software\\Microsoft\\Microsoft SQL Server\\{instance}\\MSSQLServer\\SuperSocketNetLib\\Tcp");
                     if (regKey != null)
                     {
                         int timeToExitMS = 1000;
@@ -380,7 +380,7 @@ namespace SQL2017Installer
                             CreateNoWindow = true,
                             RedirectStandardOutput = true
                         };
-                        string baseArgs = $"ADD \"HKLM\\Software\\Microsoft\\Microsoft SQL Server\\{Version}\\MSSQLServer\\SuperSocketNetLib\\Tcp\"";
+                        string baseArgs = $"ADD \"HKLM\\Software\\Microsoft\\Microsoft SQL Server\\{instance}\\MSSQLServer\\SuperSocketNetLib\\Tcp\"";
                         string args = $"{baseArgs} /v Enabled /t REG_DWORD /d 1 /f";
                         p.StartInfo.Arguments = args;
                         p.Start();

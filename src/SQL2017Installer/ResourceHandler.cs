@@ -86,15 +86,15 @@ namespace SQL2017Installer
             return extractedFilePath;
         }
 
-        private bool isNetworkPath(string path)
+        private bool IsNetworkPath(string path)
         {
             var root = Path.GetPathRoot(ExtractFilePath);
             var returnVal = false;
 
             if (!root.StartsWith(@"\"))
             {
-                var d = new DriveInfo(root);
-                if (d.DriveType == DriveType.Network)
+                var drive = new DriveInfo(root);
+                if (drive.DriveType == DriveType.Network)
                 {
                     returnVal = true;
                 }
@@ -163,10 +163,10 @@ namespace SQL2017Installer
             {
                 if (File.Exists(Path.Combine(ExtractFilePath, SQL_INSTALLER_FILE)))
                 {
-                    var num = SQL_INSTALLER_FILE.IndexOf(".");
-                    if (num > 0)
+                    var extensionIndex = SQL_INSTALLER_FILE.IndexOf(".");
+                    if (extensionIndex > 0)
                     {
-                        var folderName = SQL_INSTALLER_FILE.Substring(0, num + 1);
+                        var folderName = SQL_INSTALLER_FILE.Substring(0, extensionIndex + 1);
                         var directory = Path.Combine(ExtractFilePath, folderName);
                         if (Directory.Exists(directory)) {
                             Directory.Delete(directory, true);
@@ -188,10 +188,10 @@ namespace SQL2017Installer
 
             try
             {
-                var fileName2 = Path.Combine(ExtractFilePath, PROVIDED_SCRIPT);
-                if (File.Exists(fileName2))
+                var fileName = Path.Combine(ExtractFilePath, PROVIDED_SCRIPT);
+                if (File.Exists(fileName))
                 {
-                    File.Delete(fileName2);
+                    File.Delete(fileName);
                 }
             }
             catch (Exception) { }
