@@ -290,8 +290,7 @@ namespace SQL2017Installer
             bool returnValue = true;
             if (!SetIPAllPort())
             {
-                returnValue = false;
-                return returnValue;
+                return false;
             }
             GetConnectionStringBuilder();
             var user = Environment.UserDomainName + "\\" + Environment.UserName;

@@ -40,7 +40,7 @@ namespace SQL2017Installer
 
         public string ExtractFile(bool isInstaller = true, bool isOffice = false)
         {
-            var extractedFilePath = (string)null;
+            string extractedFilePath = null;
 
             try
             {
@@ -116,7 +116,7 @@ namespace SQL2017Installer
                 return scriptText;
             }
 
-            var bytes = null as byte[];
+            byte[] bytes;
 
             using (var ms = new MemoryStream(script))
             {
