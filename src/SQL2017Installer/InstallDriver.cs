@@ -77,15 +77,15 @@ namespace SQL2017Installer
                             Console.WriteLine("File Names: ");
                             if (exe != null)
                             {
-                                Console.WriteLine("\tSQL Installer:SQLEXPR_x64_ENU.exe");
+                                Console.WriteLine("\tSQL Installer:" + ResourceHandler.SQL_INSTALLER_FILE);
                             }
                             if (officeScript != null)
                             {
-                                Console.WriteLine("\tOffice Database Script:OfficeV88.0.sql");
+                                Console.WriteLine("\tOffice Database Script:" + ResourceHandler.OFFICE_SCRIPT);
                             }
                             if (providedScript != null)
                             {
-                                Console.WriteLine("\tProvided Database Script:ProvidedV125.2.sql");
+                                Console.WriteLine("\tProvided Database Script:" + ResourceHandler.PROVIDED_SCRIPT);
                             }
                             Process.Start("explorer.exe", resourceHandler.ExtractFilePath);
                         }
@@ -806,7 +806,6 @@ namespace SQL2017Installer
         private bool IsProvidedUpdated()
         {
             bool UpToDate = false;
-            string CurrentVersion = "125.2";
             try
             {
                 using (var sqlConnection = new SqlConnection(ConnectionStringBuilder.ConnectionString))
@@ -842,7 +841,7 @@ namespace SQL2017Installer
                                            SELECT 1, @CurrentVersion;
                                        END", sqlConnection);
                     var versionParam = new SqlParameter("@CurrentVersion", System.Data.SqlDbType.VarChar);
-                    versionParam.Value = CurrentVersion;
+                    versionParam.Value = ResourceHandler.PROVIDED_VERSION;
                     command.Parameters.Add(versionParam);
                     sqlConnection.Open();
                     if (command.ExecuteScalar()?.ToString() == "0")
