@@ -878,7 +878,7 @@ namespace SQL2017Installer
             {
                 if (PromptYesNoDialog("Do you want to automatically run the setup after restarting the computer?\n\nThis will not restart the computer immediately.", "Restart Required"))
                 {
-                    using (RegistryKey logonUI = Registry.LocalMachine.OpenSubKey(@"SOFTWARE\\Microsoft\\Windows\\CurrentVersion\\Authentication\\LogonUI", false))
+                    using (RegistryKey logonUI = Registry.LocalMachine.OpenSubKey(@"SOFTWARE\Microsoft\Windows\CurrentVersion\Authentication\LogonUI", false))
                     {
                         var loggedInUserSID = logonUI.GetValue("SelectedUserSID")?.ToString();
                         if (string.IsNullOrEmpty(loggedInUserSID))
@@ -890,7 +890,7 @@ namespace SQL2017Installer
                         {
                             using (RegistryKey registryKey = RegistryKey.OpenBaseKey(RegistryHive.Users, RegistryView.Registry64).OpenSubKey(loggedInUserSID, true))
                             {
-                                using (RegistryKey runOnceKey = registryKey.OpenSubKey(@"SOFTWARE\\Microsoft\\Windows\\CurrentVersion\\RunOnce", true))
+                                using (RegistryKey runOnceKey = registryKey.OpenSubKey(@"SOFTWARE\Microsoft\Windows\CurrentVersion\RunOnce", true))
                                 {
                                     runOnceKey.SetValue("MibemexSQL2022", AppDomain.CurrentDomain.BaseDirectory + AppDomain.CurrentDomain.FriendlyName);
                                 }
